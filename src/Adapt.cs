@@ -1,6 +1,6 @@
 /*
  * Declares the small enums and structs used by the grading code: grade letters, modes, best-pick
- * markers, pick marks, role limits and role needs and gifts.
+ * markers, pick marks, and role needs and gifts.
  */
 namespace TierLens
 {
@@ -38,13 +38,6 @@ namespace TierLens
         Best = 1,
         Scrap = 2,
         Other = 3
-    }
-
-    internal enum RoleLimit
-    {
-        Uncapped,
-        Cap,
-        Enough
     }
 
     internal struct RoleNeed

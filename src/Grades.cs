@@ -251,7 +251,7 @@ namespace TierLens
             var grade = Get(def.name, bodyName);
             // Ungraded items, and every item outside adaptive mode, get the list grade without any
             // inventory work.
-            if (grade == Grade.None || Plugin.Mode.Value != Mode.Adaptive) return Rating.Static(grade);
+            if (grade == Grade.None || Plugin.Mode.Value != GradeMode.Adaptive) return Rating.Static(grade);
 
             var inventory = LocalUserManager.GetFirstLocalUser()?.cachedMaster?.inventory;
             // With 2 copies held and heldOffset -1, held is 1, meaning copies besides this one.

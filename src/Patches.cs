@@ -37,7 +37,7 @@ namespace TierLens
                 if (buttons == null || options == null) return;
                 bool show = Plugin.Enabled.Value && Plugin.ShowInPicker.Value;
                 // In a scrapper the items are rated with offset -1, BestOf is told about it, and
-                // the winning option gets the White mark instead of Best.
+                // the winning option gets the Scrap mark instead of Best.
                 bool cleansing = __instance.pickerController && __instance.pickerController.GetComponentInParent<ScrapperController>(); // scrapper: the offered items are already held
                 // Only pairs present in both the buttons and the options are badged.
                 int count = Math.Min(buttons.elements.Count, options.Length);
@@ -46,14 +46,14 @@ namespace TierLens
                 for (int i = 0; i < count; i++) ratings[i] = show && options[i].available ? Grades.RatePickup(options[i].pickup.pickupIndex, cleansing ? -1 : 0) : Rating.None;
                 // best stays -1 outside adaptive mode or with the marker off, so no option is
                 // marked.
-                int best = Mode.Adaptive == Plugin.Mode.Value && Plugin.BestPick.Value != BestPickMarker.Off ? Adaptive.BestOf(ratings, cleansing) : -1;
-                PickMark prize = cleansing ? PickMark.White : PickMark.Best;
+                int best = GradeMode.Adaptive == Plugin.Mode.Value && Plugin.BestPick.Value != BestPickMarker.Off ? Adaptive.BestOf(ratings, cleansing) : -1;
+                PickMark prize = cleansing ? PickMark.Scrap : PickMark.Best;
 
                 for (int i = 0; i < count; i++)
                 {
                     // Once a best exists, each graded option is marked. Ratings B, none, S with
-                    // best 2 give Rainbow, None and the prize mark.
-                    var mark = best >= 0 && ratings[i].Shown != Grade.None ? (i == best ? prize : PickMark.Rainbow) : PickMark.None;
+                    // best 2 give Other, None and the prize mark.
+                    var mark = best >= 0 && ratings[i].Shown != Grade.None ? (i == best ? prize : PickMark.Other) : PickMark.None;
                     GradeBadge.On((RectTransform)buttons.elements[i].transform).Show(ratings[i].Shown, mark);
                 }
             });

@@ -109,7 +109,7 @@ namespace TierLens
             // The Harmony id is the plugin Guid.
             var harmony = new Harmony(Guid);
             // Applies every patch declared in the Patches class.
-            harmony.PatchAll(typeof(Patches));
+            harmony.CreateClassProcessor(typeof(Patches)).Patch();
             // LookingGlass patches are applied separately, and only when it is installed.
             if (lg) Patches.PatchLookingGlass(harmony);
             // GetPatchedMethods counts every method this Harmony instance has patched, the
