@@ -104,7 +104,7 @@ namespace TierLens.Example
                     default: output.WriteLine("unknown command '" + words[0] + "'"); return;
                 }
             }
-            catch (Exception e) when (e is FormatException || e is InvalidOperationException || e is UnknownName)
+            catch (Exception e) when (e is FormatException || e is InvalidOperationException || e is IndexOutOfRangeException || e is UnknownName)
             {
                 output.WriteLine(e is UnknownName ? e.Message : "bad arguments for '" + words[0] + "': " + string.Join(" ", args));
             }

@@ -14,17 +14,22 @@ namespace TierLens.Tests
 {
     public class RuleTests
     {
-        private static GradeTable Parse(string text, out string log)
+        /// <summary>What the action logs: the log sources print to the console.</summary>
+        internal static string Capture(Action action)
         {
             var old = Console.Out;
             var capture = new StringWriter();
             Console.SetOut(capture);
-            try { return GradeTable.Parse(text.Split('\n'), "test", new ManualLogSource("TierLens")); }
-            finally
-            {
-                Console.SetOut(old);
-                log = capture.ToString();
-            }
+            try { action(); }
+            finally { Console.SetOut(old); }
+            return capture.ToString();
+        }
+
+        private static GradeTable Parse(string text, out string log)
+        {
+            GradeTable table = null;
+            log = Capture(() => table = GradeTable.Parse(text.Split('\n'), "test", new ManualLogSource("TierLens")));
+            return table;
         }
 
         [Fact]
