@@ -4,7 +4,6 @@
  * game's onLoad; Run plays one game event a line and prints what the player would see.
  */
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;

@@ -5,7 +5,6 @@
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using RoR2.UI;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -23,7 +23,8 @@ namespace TierLens.Tests
     public class JobTests : IDisposable
     {
         private const string StartGrades = "[General]\nNotAnItem = A\n[NoSuchBody]\nSyringe = D\n";
-        private static readonly string ConfigDir = Path.Combine(Path.GetTempPath(), "TierLensTests-" + Guid.NewGuid().ToString("N"), "BepInEx", "config");
+        private static readonly string GameDir = Path.Combine(Path.GetTempPath(), "TierLensTests-" + Guid.NewGuid().ToString("N"));
+        private static readonly string ConfigDir = Path.Combine(GameDir, "BepInEx", "config");
         private static readonly string UserFile = Path.Combine(ConfigDir, "TierLens", "grades.txt");
         private static readonly string StartLog, GradesAfterStart;
         private readonly List<Action> undo = new List<Action>();
@@ -32,7 +33,7 @@ namespace TierLens.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(UserFile));
             File.WriteAllText(UserFile, StartGrades);
-            StartLog = RuleTests.Capture(() => Host.Start(Path.GetFullPath(Path.Combine(ConfigDir, "..", "..")), true, true));
+            StartLog = RuleTests.Capture(() => Host.Start(GameDir, true, true));
             GradesAfterStart = File.ReadAllText(UserFile);
         }
 
