@@ -328,7 +328,7 @@ namespace TierLens {
     }
 
     static Sprite MakeGlow() {
-      // A soft halo peaking 10 px inside the edge, falling off faster outward than inward.
+      // A soft halo peaking 10 px inside the edge, falling off faster inward than outward.
       const int size = 48, inner = 10;
       var texture = NewTexture(size);
       for (int y = 0; y < size; y++) for (int x = 0; x < size; x++) {
@@ -337,7 +337,7 @@ namespace TierLens {
         float d = Mathf.Min(Mathf.Min(x, y), Mathf.Min(size - 1 - x, size - 1 - y)) + 0.5f - inner;
         // The divisor is 18 toward the edge and 8 toward the centre: 3 px outward gives alpha
         // about 0.61, 3 px inward about 0.32.
-        float grow = d < 0 ? Mathf.Exp(-d * d / 18f) : Mathf.Exp(-d * d / (2f * 2f));
+        float grow = d < 0 ? Mathf.Exp(-d * d / 18f) : Mathf.Exp(-d * d / 8f);
         texture.SetPixel(x, y, new Color(1f, 1f, 1f, grow));
       }
       texture.Apply();
