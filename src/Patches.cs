@@ -38,16 +38,16 @@ namespace TierLens
                 bool show = Plugin.Enabled.Value && Plugin.ShowInPicker.Value;
                 // In a scrapper the items are rated with offset -1, BestOf is told about it, and
                 // the winning option gets the Scrap mark instead of Best.
-                bool cleansing = __instance.pickerController && __instance.pickerController.GetComponentInParent<ScrapperController>(); // scrapper: the offered items are already held
+                bool scrapper = __instance.pickerController && __instance.pickerController.GetComponentInParent<ScrapperController>(); // scrapper: the offered items are already held
                 // Only pairs present in both the buttons and the options are badged.
                 int count = Math.Min(buttons.elements.Count, options.Length);
                 var ratings = new Rating[count];
                 // Unavailable options, and all options when the display is off, get Rating.None.
-                for (int i = 0; i < count; i++) ratings[i] = show && options[i].available ? Grades.RatePickup(options[i].pickup.pickupIndex, cleansing ? -1 : 0) : Rating.None;
+                for (int i = 0; i < count; i++) ratings[i] = show && options[i].available ? Grades.RatePickup(options[i].pickup.pickupIndex, scrapper ? -1 : 0) : Rating.None;
                 // best stays -1 outside adaptive mode or with the marker off, so no option is
                 // marked.
-                int best = GradeMode.Adaptive == Plugin.Mode.Value && Plugin.BestPick.Value != BestPickMarker.Off ? Adaptive.BestOf(ratings, cleansing) : -1;
-                PickMark prize = cleansing ? PickMark.Scrap : PickMark.Best;
+                int best = GradeMode.Adaptive == Plugin.Mode.Value && Plugin.BestPick.Value != BestPickMarker.Off ? Adaptive.BestOf(ratings, scrapper) : -1;
+                PickMark prize = scrapper ? PickMark.Scrap : PickMark.Best;
 
                 for (int i = 0; i < count; i++)
                 {
@@ -66,7 +66,7 @@ namespace TierLens
             Safe(delegate
             {
                 if (!__instance.InspectVisual) return;
-                var host = (RectTransform)__instance.InspectVisual.rectTransform;
+                var host = __instance.InspectVisual.rectTransform;
                 // An inspect panel that shows no grade still passes Grade.None to its badge.
                 Grade grade = Plugin.Enabled.Value && Plugin.ShowInInspect.Value ? RatingOf(__0).Shown : Grade.None;
                 GradeBadge.On(host).Show(grade, PickMark.None);
@@ -112,7 +112,7 @@ namespace TierLens
         {
             // When the method is missing, a warning is logged and tooltips are left unpatched.
             var target = AccessTools.Method(LookingGlassMethod);
-            if (target == null) { Plugin.Log.LogWarning("LookingGlass is installed but " + LookingGlassMethod + " was not found; " + "no grade line in its tooltips."); return; }
+            if (target == null) { Plugin.Log.LogWarning("LookingGlass is installed but " + LookingGlassMethod + " was not found; no grade line in its tooltips."); return; }
             harmony.Patch(target, postfix: new HarmonyMethod(typeof(Patches), "LookingGlassDescription"));
         }
 
@@ -159,7 +159,7 @@ namespace TierLens
         }
 
         // An exception here would otherwise propagate into the game's UI code.
-        private static void Safe(System.Action action)
+        private static void Safe(Action action)
         {
             try { action(); }
             catch (Exception e) { Plugin.Log.LogError(e); }
