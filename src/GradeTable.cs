@@ -102,10 +102,10 @@ namespace TierLens
 
                 if (section.Equals(Grades.CopiesSection, StringComparison.OrdinalIgnoreCase))
                 {
-                    float value2;
+                    float copyValue;
                     // The && chain stops at item != null, so value.Trim() never runs on a null
                     // value. A parsed NaN fails both range comparisons and is rejected like "3".
-                    if (item != null && float.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value2) && value2 >= 0f && value2 <= 2f) table.copies[item] = value2;
+                    if (item != null && float.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out copyValue) && copyValue >= 0f && copyValue <= 2f) table.copies[item] = copyValue;
                     else log.LogWarning(source + " line " + number + ": expected 'ItemName = 0.5' (value of each extra copy, 0 to 2), got '" + line + "'");
                     continue;
                 }

@@ -213,7 +213,7 @@ namespace TierLens
             float value;
             if (user.TryGetStackStep(itemName, out value)) return value;
             // Items listed in neither table use a step of 0.15.
-            return defaults.TryGetStackStep(itemName, out value) ? value : 0.15f;
+            return defaults.TryGetStackStep(itemName, out value) ? value : Adaptive.DefaultStackStep;
         }
 
         private static ItemRoles RolesOf(string itemName)
