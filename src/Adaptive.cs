@@ -200,7 +200,6 @@ namespace TierLens {
     public static Rating Rate(Grade baseGrade, ItemRoles roles, Func<string, RoleRule> ruleOf,
                              Holdings held, int heldThis,
                              float copyValue = 1f, float stackStep = DefaultStackStep) {
-      float progress = 0f;
       float base_value = Value(baseGrade);
       // No grade returns a score of -1, the same as Rating.None, before any role is looked at.
       if (baseGrade == Grade.None) return Rating.Static(baseGrade); // off the ladder already
@@ -285,16 +284,16 @@ namespace TierLens {
       }
 
       // For example a base value of 3 with a multiplier of 1.2 gives 3.6, which reads as A.
-      progress = base_value * multiplier;
+      float score = base_value * multiplier;
 
       // Without a scale an item rises at most one grade above its base.
-      if (!has_scales) progress = Math.Min(progress, base_value + 1f);
+      if (!has_scales) score = Math.Min(score, base_value + 1f);
 
-      Grade shown = FromScore(progress);
+      Grade shown = FromScore(score);
       return new Rating {
         Base   = baseGrade,
         Shown  = shown,
-        Score  = progress,
+        Score  = score,
         Reason = shown == baseGrade ? null : reason,
         Held   = heldThis,
         Step   = stackStep,
@@ -305,10 +304,10 @@ namespace TierLens {
     /// Keeps the condition that moved the item hardest either way, measured on a log scale.
     /// A condition without a phrase is never kept.
     /// </summary>
-    static void Track(float f, string why, ref float strongest, ref string reason) {
+    static void Track(float factor, string why, ref float strongest, ref string reason) {
       // Distance from 1 on a log scale, so halving and doubling count alike, about 0.69 each; the
       // 0.01 floor keeps a zero factor at about 4.6 instead of infinity.
-      float moved = Math.Abs((float)Math.Log(Math.Max(f, 0.01f)));
+      float moved = Math.Abs((float)Math.Log(Math.Max(factor, 0.01f)));
       // A factor of exactly 1 moves 0 and never beats the starting strongest of 0; ties keep the
       // earlier reason.
       if (why == null || moved <= strongest) return;
