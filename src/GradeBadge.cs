@@ -24,7 +24,7 @@ namespace TierLens {
     static readonly Color Gold = new(1f, 0.82f, 0.25f);
     static readonly Color Red = new(1f, 0.3f, 0.25f);
 
-    Image border, plate, star, best_tag;
+    Image border, plate, star, bestTag;
     GameObject outline;
     Image glow, ring;
     Image dim;
@@ -82,11 +82,11 @@ namespace TierLens {
       // The top left corner of the icon, clear of the letter's plate at the bottom right.
       Stretch(badge.star.rectTransform, new Vector2(-0.1f, 0.58f), new Vector2(0.42f, 1.1f));
 
-      badge.best_tag = MakeImage(go.transform, "BestTag", Sprites.Plate);
-      badge.best_tag.type = Image.Type.Sliced;
-      badge.best_tag.color = Gold;
-      Stretch(badge.best_tag.rectTransform, new Vector2(0.02f, 0.79f), new Vector2(0.62f, 0.99f));
-      badge.tagText = MakeText(badge.best_tag.transform, "Text", new Color(0.16f, 0.1f, 0f));
+      badge.bestTag = MakeImage(go.transform, "BestTag", Sprites.Plate);
+      badge.bestTag.type = Image.Type.Sliced;
+      badge.bestTag.color = Gold;
+      Stretch(badge.bestTag.rectTransform, new Vector2(0.02f, 0.79f), new Vector2(0.62f, 0.99f));
+      badge.tagText = MakeText(badge.bestTag.transform, "Text", new Color(0.16f, 0.1f, 0f));
       badge.tagText.text = "BEST";
       // Matches the low-visibility preset; ApplyStyle sets it again on every Show.
       badge.tagText.fontSizeMax = 18f;
@@ -105,10 +105,10 @@ namespace TierLens {
       BestPickMarker best = Plugin.BestPick.Value;
       bool scrap = mark == PickMark.Scrap;
       // A scrap pick uses the same marker as the best pick, only recoloured red and relabelled.
-      bool best_mark = mark == PickMark.Best || scrap;
-      bool glowOn = best_mark && best == BestPickMarker.PulsingOutline;
-      bool tagOn = best_mark && best == BestPickMarker.BestTag;
-      bool starOn = best_mark && best == BestPickMarker.Star;
+      bool bestMark = mark == PickMark.Best || scrap;
+      bool glowOn = bestMark && best == BestPickMarker.PulsingOutline;
+      bool tagOn = bestMark && best == BestPickMarker.BestTag;
+      bool starOn = bestMark && best == BestPickMarker.Star;
       // Dimming applies only to picks marked Other, so the best or scrap pick stays bright.
       bool dimOn = mark == PickMark.Other && best == BestPickMarker.DimOthers;
       // For example with the letter and border off and no marker in play, the whole badge hides
@@ -134,14 +134,14 @@ namespace TierLens {
       letter.text = grade.ToString();
       letter.color = color;
       star.gameObject.SetActive(starOn);
-      best_tag.gameObject.SetActive(tagOn);
+      bestTag.gameObject.SetActive(tagOn);
       outline.SetActive(glowOn);
       // Both cases set every mark colour on each call, because a reused badge may still carry the
       // other mark's colour.
-      var mark_color = scrap ? Red : Gold;
-      SetRgb(glow, mark_color);
-      SetRgb(ring, mark_color);
-      best_tag.color = mark_color;
+      var markColor = scrap ? Red : Gold;
+      SetRgb(glow, markColor);
+      SetRgb(ring, markColor);
+      bestTag.color = markColor;
       tagText.text = scrap ? "SCRAP" : "BEST";
       // The star's gold differs from Gold and matches the colour it got in On.
       star.color = scrap ? Red : new Color(1f, 0.9f, 0.30f);
@@ -337,8 +337,8 @@ namespace TierLens {
         float d = Mathf.Min(Mathf.Min(x, y), Mathf.Min(size - 1 - x, size - 1 - y)) + 0.5f - inner;
         // The divisor is 18 toward the edge and 8 toward the centre: 3 px outward gives alpha
         // about 0.61, 3 px inward about 0.32.
-        float grow = d < 0 ? Mathf.Exp(-d * d / 18f) : Mathf.Exp(-d * d / 8f);
-        texture.SetPixel(x, y, new Color(1f, 1f, 1f, grow));
+        float alpha = d < 0 ? Mathf.Exp(-d * d / 18f) : Mathf.Exp(-d * d / 8f);
+        texture.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));
       }
       texture.Apply();
       // Slice borders of 16 px keep the peak band its own width when stretched; past them alpha is
@@ -388,8 +388,7 @@ namespace TierLens {
     static Texture2D NewTexture(int size) {
       // Clamp stops bilinear filtering from blending one edge with the opposite edge; no mipmaps
       // are made.
-      var texture = new Texture2D(size, size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
-      return texture;
+      return new Texture2D(size, size, TextureFormat.RGBA32, false) { filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
     }
   }
 
