@@ -21,8 +21,8 @@ namespace TierLens
     /// installed BepInEx loads them first. That makes the Chainloader checks in Awake reliable.
     /// </summary>
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("droppod.lookingglass", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(LookingGlassGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RiskOfOptionsCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.Torvitia.TierLens";
@@ -117,7 +117,7 @@ namespace TierLens
             Log.LogInfo($"Loaded. Patched {harmony.GetPatchedMethods().Count()} methods. " +
                         $"LookingGlass {(lg ? "found" : "not installed")}.");
 
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(RiskOfOptionsCompat.Guid))
             {
                 // Any exception from Register, such as Risk Of Options types failing to load, only
                 // logs a warning; the config file still works.
